@@ -9,7 +9,7 @@
  */
 using System;
 using System.IO;
-using CALSALORUtility;
+using KMPUtility;
 using Microsoft.Web.Administration;
 using System.Linq;
 using System.Text;
