@@ -1,0 +1,92 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using Microsoft.Web.Administration;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs `mono ONPREMKMPAGENT.exe -debug` in a copy of the agent's folder against the central
+    /// server's stand-in, started on a free port with the token "right-token".
+    /// </summary>
+    public class AgentTests : IDisposable
+    {
+        private static readonly string bin = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string root = Path.GetFullPath(Path.Combine(bin, "../../../.."));
+        private readonly string work = Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid().ToString("N"));
+        private readonly string agentDir;
+        private readonly Process server;
+
+        public AgentTests()
+        {
+            agentDir = Path.Combine(work, "agent");
+            Directory.CreateDirectory(agentDir);
+            foreach (string file in Directory.GetFiles(bin.Replace(Path.Combine("tests", "bin"), Path.Combine("003_ONPREMKMPAGENT", "bin"))))
+                File.Copy(file, Path.Combine(agentDir, Path.GetFileName(file)));
+            server = Start("python3", "\"" + Path.Combine(root, "stubs/server/server.py") + "\" --port 0 --token right-token --data \"" + work + "\"", root);
+            string port = server.StandardOutput.ReadLine().Split(' ')[3];
+            Start("cert-sync", "--user \"" + Path.Combine(root, "stubs/server/cert.pem") + "\"", root).WaitForExit();
+            JObject settings = JObject.Parse(File.ReadAllText(Path.Combine(agentDir, "KMPData.json")));
+            settings["configuration"]["meagent"]["ServerPort"] = int.Parse(port);
+            File.WriteAllText(Path.Combine(agentDir, "KMPData.json"), settings.ToString());
+        }
+
+        public void Dispose()
+        {
+            server.Kill();
+        }
+
+        private static Process Start(string program, string arguments, string folder)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(program, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["APPLICATIONHOST_CONFIG"] = Path.Combine(folder, "../applicationHost.config");
+            start.EnvironmentVariables["MONO_PATH"] = Path.GetDirectoryName(typeof(ServerManager).Assembly.Location);
+            return Process.Start(start);
+        }
+
+        private Process StartAgent(string token)
+        {
+            byte[] blob = ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.LocalMachine);
+            File.WriteAllText(Path.Combine(agentDir, "KMPAgentmetadata.txt"), Convert.ToBase64String(blob));
+            return Start("mono", "ONPREMKMPAGENT.exe -debug", agentDir);
+        }
+
+        private string AgentLog()
+        {
+            using (var reader = new StreamReader(new FileStream(Path.Combine(agentDir, "servicelog.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+
+        [Fact]
+        public void QueuedJobIsRunUploadedAndCleared()
+        {
+            File.WriteAllText(Path.Combine(work, "applicationHost.config"),
+                "<configuration><system.applicationHost><sites><site name=\"Blog\"><bindings>" +
+                "<binding protocol=\"http\" bindingInformation=\"*:80:blog\" /></bindings></site></sites></system.applicationHost></configuration>");
+            File.WriteAllText(Path.Combine(work, "jobs", "1.json"), "{\"jobName\":\"ListIISSites\",\"jobId\":\"job42\",\"command\":\"\",\"machineName\":\"\"}");
+            Process agent = StartAgent("right-token");
+            for (int i = 0; i < 300 && !(File.Exists(Path.Combine(agentDir, "servicelog.txt")) && AgentLog().Contains("Started SUCCESSFULLY")); i++)
+                Thread.Sleep(100);
+            agent.Kill();
+
+            Assert.Equal("0\tBlog\thttp\t*:80:blog\t\tNO_CERT_FOUND\n\n", File.ReadAllText(Path.Combine(work, "uploads", "job42.txt")));
+            JObject fields = JObject.Parse(File.ReadAllText(Path.Combine(work, "uploads", "job42.txt.fields.json")));
+            Assert.Equal("job42", (string)fields["jobId"]);
+            Assert.Equal("ListIISSites", (string)fields["jobName"]);
+            Assert.False(File.Exists(Path.Combine(agentDir, "job42.txt")));
+        }
+
+        [Fact]
+        public void WrongTokenEndsTheAgent()
+        {
+            Process agent = StartAgent("wrong-token");
+            Assert.True(agent.WaitForExit(30000));
+            Assert.Contains("AGENT NOT AUTHENTICATED", AgentLog());
+        }
+    }
+}
