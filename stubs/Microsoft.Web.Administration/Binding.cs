@@ -29,8 +29,6 @@ namespace Microsoft.Web.Administration
 
         public void Add(Binding binding)
         {
-            if (bindings.Any(b => b.Protocol == binding.Protocol && b.BindingInformation == binding.BindingInformation))
-                throw new InvalidOperationException("A binding for " + binding.BindingInformation + " already exists");
             element.Add(binding.Element);
             bindings.Add(binding);
         }

@@ -29,11 +29,16 @@ static void service_file(const handle_t *h, char *out, size_t size)
     snprintf(out, size, "%s/%s", dir, h->name);
 }
 
-static int load(const handle_t *h, char fields[FIELDS][1024])
+static FILE *open_record(const handle_t *h, const char *mode)
 {
     char file[512];
     service_file(h, file, sizeof file);
-    FILE *f = fopen(file, "r");
+    return fopen(file, mode);
+}
+
+static int load(const handle_t *h, char fields[FIELDS][1024])
+{
+    FILE *f = open_record(h, "r");
     if (!f)
         return 0;
     for (int i = 0; i < FIELDS; i++) {
@@ -47,9 +52,7 @@ static int load(const handle_t *h, char fields[FIELDS][1024])
 
 static int save(const handle_t *h, char fields[FIELDS][1024])
 {
-    char file[512];
-    service_file(h, file, sizeof file);
-    FILE *f = fopen(file, "w");
+    FILE *f = open_record(h, "w");
     if (!f)
         return 0;
     for (int i = 0; i < FIELDS; i++)
