@@ -43,17 +43,22 @@ namespace Tests
 
         private static Process Start(string program, string arguments, string folder)
         {
-            ProcessStartInfo start = new ProcessStartInfo(program, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };
-            start.EnvironmentVariables["APPLICATIONHOST_CONFIG"] = Path.Combine(folder, "../applicationHost.config");
-            start.EnvironmentVariables["MONO_PATH"] = Path.GetDirectoryName(typeof(ServerManager).Assembly.Location);
-            return Process.Start(start);
+            return Process.Start(StartInfo(program, arguments, folder));
+        }
+
+        private static ProcessStartInfo StartInfo(string program, string arguments, string folder)
+        {
+            return new ProcessStartInfo(program, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };
         }
 
         private Process StartAgent(string token)
         {
             byte[] blob = ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.LocalMachine);
             File.WriteAllText(Path.Combine(agentDir, "KMPAgentmetadata.txt"), Convert.ToBase64String(blob));
-            return Start("mono", "ONPREMKMPAGENT.exe -debug", agentDir);
+            ProcessStartInfo start = StartInfo("mono", "ONPREMKMPAGENT.exe -debug", agentDir);
+            start.EnvironmentVariables["APPLICATIONHOST_CONFIG"] = Path.Combine(work, "applicationHost.config");
+            start.EnvironmentVariables["MONO_PATH"] = Path.GetDirectoryName(typeof(ServerManager).Assembly.Location);
+            return Process.Start(start);
         }
 
         private string AgentLog()
