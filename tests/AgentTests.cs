@@ -75,10 +75,12 @@ namespace Tests
                 "<binding protocol=\"http\" bindingInformation=\"*:80:blog\" /></bindings></site></sites></system.applicationHost></configuration>");
             File.WriteAllText(Path.Combine(work, "jobs", "1.json"), "{\"jobName\":\"ListIISSites\",\"jobId\":\"job42\",\"command\":\"\",\"machineName\":\"\"}");
             Process agent = StartAgent("right-token");
-            for (int i = 0; i < 300 && !(File.Exists(Path.Combine(agentDir, "servicelog.txt")) && AgentLog().Contains("Started SUCCESSFULLY")); i++)
+            for (int i = 0; i < 300 && !agent.HasExited && !(File.Exists(Path.Combine(agentDir, "servicelog.txt")) && AgentLog().Contains("Started SUCCESSFULLY")); i++)
                 Thread.Sleep(100);
-            agent.Kill();
+            if (!agent.HasExited)
+                agent.Kill();
 
+            Assert.True(File.Exists(Path.Combine(work, "uploads", "job42.txt")), AgentLog());
             Assert.Equal("0\tBlog\thttp\t*:80:blog\t\tNO_CERT_FOUND\n\n", File.ReadAllText(Path.Combine(work, "uploads", "job42.txt")));
             JObject fields = JObject.Parse(File.ReadAllText(Path.Combine(work, "uploads", "job42.txt.fields.json")));
             Assert.Equal("job42", (string)fields["jobId"]);

@@ -86,8 +86,10 @@ def main():
     parser.add_argument("--data", default=os.path.join(HERE, "data"))
     args = parser.parse_args()
     if not os.path.exists(CERT):
+        # A subject of its own: cert-sync files a certificate under its subject's hash, and one
+        # that replaces an older stand-in's certificate of the same subject is deleted with it.
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-subj", "/CN=localhost", "-addext", "subjectAltName=DNS:localhost,IP:127.0.0.1",
+                        "-subj", "/CN=localhost/OU=" + os.urandom(4).hex(), "-addext", "subjectAltName=DNS:localhost,IP:127.0.0.1",
                         "-keyout", KEY, "-out", CERT], check=True, capture_output=True)
     for folder in ("jobs", "uploads"):
         os.makedirs(os.path.join(args.data, folder), exist_ok=True)
