@@ -32,10 +32,6 @@ namespace KMPUtility
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url + "?" + query);
                 request.Method = method.ToString();
                 request.CookieContainer = cookieContainer;
-                foreach (var header in headers ?? new Dictionary<string, string>())
-                    request.Headers[header.Key] = header.Value;
-                if (contentType != null)
-                    request.ContentType = contentType;
                 return ReadResponse(request);
             }
             catch (Exception ex)
