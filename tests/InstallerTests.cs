@@ -25,8 +25,9 @@ namespace Tests
             string service = NewService();
             string first = Path.GetTempFileName(), second = Path.GetTempFileName();
             StringBuilder response = new StringBuilder();
-            ServiceInstaller.InstallAndStart(service, service, first, response, "description");
+            ServiceInstaller.InstallAndStart(service, service, first, response, "Certificate agent");
             Assert.Equal("Installed successfully\nStarting the service...\nService started successfully...\n", response.ToString());
+            Assert.EndsWith("\nCertificate agent\n", StubRecord(service));
             Assert.Equal("SERVICE_AVAILABLE", ServiceInstaller.isServiceAvailable(service));
 
             response.Clear();

@@ -79,6 +79,8 @@ namespace Tests
 
             Assert.Equal("1", Run(job + ",'siteName':'Blog','bindInfo':'*:443:blog','sni':'sni'}"));
             Assert.Equal("2", Run(job + ",'siteName':'Shop','bindInfo':'*:443:shop','sni':''}"));
+            Assert.Equal("-1", Run(job + ",'siteName':'Nope','bindInfo':'*:443:nope','sni':''}"));
+            Assert.Equal("-1", Run(job.Replace(replacement.Thumbprint, new string('0', 40)) + ",'siteName':'Blog','bindInfo':'*:444:blog','sni':''}"));
 
             ServerManager serverManager = new ServerManager();
             Binding added = serverManager.Sites["Blog"].Bindings.Single(b => b.BindingInformation == "*:443:blog");

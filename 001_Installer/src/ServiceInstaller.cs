@@ -34,8 +34,8 @@ namespace Installer
         [DllImport("advapi32.dll", SetLastError = true)]
         static extern IntPtr CreateService(IntPtr hSCManager, string lpServiceName, string lpDisplayName, ServiceAccessRights dwDesiredAccess, int dwServiceType, int dwStartType, int dwErrorControl, string lpBinaryPathName, string lpLoadOrderGroup, IntPtr lpdwTagId, string lpDependencies, string lpServiceStartName, string lpPassword);
 
-        // P/Invoke method to change service description
-        [DllImport("advapi32.dll", SetLastError = true)]
+        // P/Invoke method to change service description; its record holds a UTF-16 string
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern bool ChangeServiceConfig2(IntPtr hService, int dwInfoLevel, ref SERVICE_DESCRIPTION lpInfo);
 
         // P/Invoke method to change service binary path
@@ -135,6 +135,7 @@ namespace Installer
                 IntPtr serviceHandle = OpenService(scmHandle, serviceName, ServiceAccessRights.AllAccess);
                 if (serviceHandle != IntPtr.Zero)
                 {
+                    CloseServiceHandle(serviceHandle);
                     return "SERVICE_AVAILABLE";
                 }
             }
@@ -240,6 +241,7 @@ namespace Installer
             // The manager is opened before the file check, so the finally block also closes it
             // when the file is missing.
             IntPtr scmHandle = OpenSCManager(null, null, ScmAccessRights.AllAccess);
+            IntPtr serviceHandle = IntPtr.Zero;
             try
             {
                 // Checked before any manager change, so a missing executable leaves an existing
@@ -255,7 +257,7 @@ namespace Installer
                 string quotedPath = "\"" + fileName + "\"";
 
                 // Any failure to open, not only a missing service, leads to a creation attempt.
-                IntPtr serviceHandle = OpenService(scmHandle, serviceName, ServiceAccessRights.AllAccess);
+                serviceHandle = OpenService(scmHandle, serviceName, ServiceAccessRights.AllAccess);
                 if (serviceHandle == IntPtr.Zero)
                 {
                     // Creates an own-process service with automatic start and normal error
@@ -332,6 +334,8 @@ namespace Installer
             }
             finally
             {
+                if (serviceHandle != IntPtr.Zero)
+                    CloseServiceHandle(serviceHandle);
                 CloseServiceHandle(scmHandle);
             }
         }

@@ -35,9 +35,10 @@ namespace WellaRix
             machineName = machineName.Length < 2 ? Environment.MachineName : machineName;
             string appPool = command;
             string result = "";
+            ServerManager serverManager = null;
             try
             {
-                ServerManager serverManager = new ServerManager();
+                serverManager = new ServerManager();
                 Site site = serverManager.Sites[appPool];
                 if (site == null)
                     result = "Site not exists";
@@ -49,9 +50,13 @@ namespace WellaRix
             }
             catch (Exception ex)
             {
-                // On failure result stays empty, so an empty line is still appended below and the
-                // path is returned as if all went well.
+                // The error goes into the report, as in the full listing.
                 Log.InfoLogMessage("Error in connecting site" + ex);
+                result = "Error in connecting site" + ex;
+            }
+            finally
+            {
+                serverManager?.Dispose();
             }
             // Opened in append mode; the file is created if absent and its earlier content is
             // kept.
@@ -60,8 +65,8 @@ namespace WellaRix
         }
 
         /// <summary>
-        /// Lists every site on the server into one block of text. Unlike the single-site method, a
-        /// connection error is written into the report itself rather than only logged.
+        /// Lists every site on the server into one block of text; a connection error is written
+        /// into the report itself.
         /// </summary>
         public String ListIISSites(String command, String machineName, String filePath)
         {
@@ -85,6 +90,10 @@ namespace WellaRix
             {
 
                 result = "IIS server cannot be connected: Error:" + ex;
+            }
+            finally
+            {
+                serverManager?.Dispose();
             }
             using (StreamWriter sw = new StreamWriter(filePath, true)) sw.WriteLine(result);
             return filePath;
@@ -202,7 +211,8 @@ namespace WellaRix
         /// <summary>
         /// Returns 1 for a new binding, 2 for a new binding with a successful restart or for a
         /// replaced binding, and 3 for a replaced binding with a successful restart. It returns -1
-        /// when adding fails and -2 when removal or re-adding fails.
+        /// when the site or the certificate is not found or adding fails, and -2 when removal or
+        /// re-adding fails.
         /// </summary>
         public int addorUpdateBinding(String machineName, String siteName, String bindId, String storeName, String thumbprint, String bindInfo, String restart, String sni)
         {
@@ -218,6 +228,8 @@ namespace WellaRix
             // The certificate is looked up before any binding is touched, so a store exception
             // leaves the site unchanged.
             var xx = getCertificateHashFromStore(machineName, storeName, thumbprint);
+            if (siteToUpdate == null || xx == null)
+                return -1;
             var certHash = xx.GetCertHash();
             var index = getBindingIndex(siteToUpdate, bindInfo);
             Log.DebugLogMessage(" Index::" + index);

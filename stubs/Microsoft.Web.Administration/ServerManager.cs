@@ -14,7 +14,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
 {
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         private readonly string path;
         private readonly XDocument document;
@@ -31,6 +31,11 @@ namespace Microsoft.Web.Administration
         public void CommitChanges()
         {
             document.Save(path);
+        }
+
+        // Nothing to release: the file is read whole and closed in the constructor.
+        public void Dispose()
+        {
         }
     }
 

@@ -123,8 +123,9 @@ int ChangeServiceConfig(void *service, uint32_t type, uint32_t start, uint32_t e
     return save(service, fields);
 }
 
-/* Level 1 is SERVICE_CONFIG_DESCRIPTION: a record holding one UTF-16 string, kept as UTF-8. */
-int ChangeServiceConfig2(void *service, int level, uint16_t **description)
+/* Only the UTF-16 form, as advapi32 has no unadorned name. Level 1 is SERVICE_CONFIG_DESCRIPTION:
+ * a record holding one UTF-16 string, kept as UTF-8. */
+int ChangeServiceConfig2W(void *service, int level, uint16_t **description)
 {
     char fields[FIELDS][1024];
     if (level != 1 || !service || !load(service, fields))
