@@ -20,7 +20,8 @@ namespace Tests
         private static readonly string root = Path.GetFullPath(Path.Combine(bin, "../../../.."));
         private readonly string work = Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid().ToString("N"));
         private readonly string agentDir;
-        private readonly Process server;
+        private Process server;
+        private string port;
 
         public AgentTests()
         {
@@ -28,17 +29,28 @@ namespace Tests
             Directory.CreateDirectory(agentDir);
             foreach (string file in Directory.GetFiles(bin.Replace(Path.Combine("tests", "bin"), Path.Combine("003_ONPREMKMPAGENT", "bin"))))
                 File.Copy(file, Path.Combine(agentDir, Path.GetFileName(file)));
-            server = Start("python3", "\"" + Path.Combine(root, "stubs/server/server.py") + "\" --port 0 --token right-token --data \"" + work + "\"", root);
-            string port = server.StandardOutput.ReadLine().Split(' ')[3];
+            StartServer("0");
             Start("cert-sync", "--user \"" + Path.Combine(root, "stubs/server/cert.pem") + "\"", root).WaitForExit();
-            JObject settings = JObject.Parse(File.ReadAllText(Path.Combine(agentDir, "KMPData.json")));
-            settings["configuration"]["meagent"]["ServerPort"] = int.Parse(port);
-            File.WriteAllText(Path.Combine(agentDir, "KMPData.json"), settings.ToString());
+            Setting("ServerPort", int.Parse(port));
         }
 
         public void Dispose()
         {
-            server.Kill();
+            if (!server.HasExited)
+                server.Kill();
+        }
+
+        private void StartServer(string onPort)
+        {
+            server = Start("python3", "\"" + Path.Combine(root, "stubs/server/server.py") + "\" --port " + onPort + " --token right-token --data \"" + work + "\"", root);
+            port = server.StandardOutput.ReadLine().Split(' ')[3];
+        }
+
+        private void Setting(string name, int value)
+        {
+            JObject settings = JObject.Parse(File.ReadAllText(Path.Combine(agentDir, "KMPData.json")));
+            settings["configuration"]["meagent"][name] = value;
+            File.WriteAllText(Path.Combine(agentDir, "KMPData.json"), settings.ToString());
         }
 
         private static Process Start(string program, string arguments, string folder)
@@ -67,16 +79,31 @@ namespace Tests
                 return reader.ReadToEnd();
         }
 
-        [Fact]
-        public void QueuedJobIsRunUploadedAndCleared()
+        private static void WaitFor(Process agent, int seconds, Func<bool> done)
+        {
+            for (int i = 0; i < seconds * 10 && !agent.HasExited && !done(); i++)
+                Thread.Sleep(100);
+        }
+
+        private bool Started()
+        {
+            return File.Exists(Path.Combine(agentDir, "servicelog.txt")) && AgentLog().Contains("Started SUCCESSFULLY");
+        }
+
+        private void QueueListing(string jobId)
         {
             File.WriteAllText(Path.Combine(work, "applicationHost.config"),
                 "<configuration><system.applicationHost><sites><site name=\"Blog\"><bindings>" +
                 "<binding protocol=\"http\" bindingInformation=\"*:80:blog\" /></bindings></site></sites></system.applicationHost></configuration>");
-            File.WriteAllText(Path.Combine(work, "jobs", "1.json"), "{\"jobName\":\"ListIISSites\",\"jobId\":\"job42\",\"command\":\"\",\"machineName\":\"\"}");
+            File.WriteAllText(Path.Combine(work, "jobs", jobId.Replace('/', '-') + ".json"), "{\"jobName\":\"ListIISSites\",\"jobId\":\"" + jobId + "\",\"command\":\"\",\"machineName\":\"\"}");
+        }
+
+        [Fact]
+        public void QueuedJobIsRunUploadedAndCleared()
+        {
+            QueueListing("job42");
             Process agent = StartAgent("right-token");
-            for (int i = 0; i < 300 && !agent.HasExited && !(File.Exists(Path.Combine(agentDir, "servicelog.txt")) && AgentLog().Contains("Started SUCCESSFULLY")); i++)
-                Thread.Sleep(100);
+            WaitFor(agent, 30, Started);
             if (!agent.HasExited)
                 agent.Kill();
 
@@ -86,6 +113,43 @@ namespace Tests
             Assert.Equal("job42", (string)fields["jobId"]);
             Assert.Equal("ListIISSites", (string)fields["jobName"]);
             Assert.False(File.Exists(Path.Combine(agentDir, "job42.txt")));
+        }
+
+        [Fact]
+        public void LaterCyclesRunAfterAFailedJobAndWhileTheServerIsDown()
+        {
+            Setting("ScheduleInterval", 1);
+            Process agent = StartAgent("right-token");
+            WaitFor(agent, 30, Started);
+            // A job whose result file cannot be written, as its jobId names a missing folder.
+            QueueListing("no/such/folder");
+            WaitFor(agent, 15, () => !File.Exists(Path.Combine(work, "jobs", "no-such-folder.json")));
+            QueueListing("job43");
+            WaitFor(agent, 15, () => File.Exists(Path.Combine(work, "uploads", "job43.txt")));
+
+            // With the server gone, later cycles still clear the folder once that job's is over.
+            server.Kill();
+            Thread.Sleep(2000);
+            File.WriteAllText(Path.Combine(agentDir, "stray.txt"), "");
+            WaitFor(agent, 15, () => !File.Exists(Path.Combine(agentDir, "stray.txt")));
+            if (!agent.HasExited)
+                agent.Kill();
+            Assert.True(File.Exists(Path.Combine(work, "uploads", "job43.txt")), AgentLog());
+            Assert.False(File.Exists(Path.Combine(agentDir, "stray.txt")), AgentLog());
+        }
+
+        [Fact]
+        public void AgentGoesOnRightAfterARetryReachesTheServer()
+        {
+            server.Kill();
+            server.WaitForExit();
+            Process agent = StartAgent("right-token");
+            Thread.Sleep(3000);
+            StartServer(port);
+            WaitFor(agent, 90, Started);
+            if (!agent.HasExited)
+                agent.Kill();
+            Assert.True(Started(), AgentLog());
         }
 
         [Fact]

@@ -247,10 +247,10 @@ namespace ONPREMKMPAGENT
 
 
                 Log.LogMessage("ATTEMPT:" + attempt + " RETRYING CONNECTION AFTER 1Min");
-                pingStatus = doPingCheck(clk_wb, servername, serverip);
-                // The wait follows each retry, so attempts are about one minute apart and a retry
-                // that succeeds still waits one minute before start-up continues.
+                // The wait comes before each retry, so attempts are about one minute apart and a
+                // retry that succeeds lets start-up continue at once.
                 System.Threading.Thread.Sleep(60000);
+                pingStatus = doPingCheck(clk_wb, servername, serverip);
             }
             Log.LogMessage("Server successfully connected with:" + pingStatus);
 
@@ -335,9 +335,9 @@ namespace ONPREMKMPAGENT
 
         /// <summary>
         /// One poll cycle: sends agent identity and install path in a FetchJobs request and treats
-        /// "No_Jobs" or a blank body as nothing to do. Any other body is parsed as one job object
-        /// and run. DeleteFiles runs at the end either way, so stray files are cleared even on idle
-        /// cycles.
+        /// a failed request, "No_Jobs" or a blank body as nothing to do. Any other body is parsed as
+        /// one job object and run. DeleteFiles runs at the end either way, so stray files are
+        /// cleared even on idle cycles.
         /// </summary>
         private static void JobsHandler()
         {
@@ -362,7 +362,7 @@ namespace ONPREMKMPAGENT
 
             KMPWebRequest.HttpRequestMethod requestMethod = KMPWebRequest.HttpRequestMethod.GET;
             string response = clk_wb.CallRequest(reqUrl, requestMethod, PostDataDictionary, null, null, new CookieContainer());
-            if (response.Trim().Equals("No_Jobs") || response.Trim().Equals(""))
+            if (response == null || response.Trim().Equals("No_Jobs") || response.Trim().Equals(""))
             {
                 Log.DebugLogMessage("NO JOBS");
             }
@@ -408,11 +408,17 @@ namespace ONPREMKMPAGENT
 
 
             JobsLibrary objJob = new JobsLibrary();
-            // The flag brackets only the execution; OnTimedEvent reads it to skip ticks that would
-            // overlap.
+            // The flag brackets only the execution, and is cleared even when it throws;
+            // OnTimedEvent reads it to skip ticks that would overlap.
             isJobRunning = true;
-            res = objJob.ExecuteJobs(jsonObject, servername, serverport, username, orgkey, authToken);
-            isJobRunning = false;
+            try
+            {
+                res = objJob.ExecuteJobs(jsonObject, servername, serverport, username, orgkey, authToken);
+            }
+            finally
+            {
+                isJobRunning = false;
+            }
             string hostname = System.Net.Dns.GetHostName();
 
 
