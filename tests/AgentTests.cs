@@ -29,6 +29,9 @@ namespace Tests
             Directory.CreateDirectory(agentDir);
             foreach (string file in Directory.GetFiles(bin.Replace(Path.Combine("tests", "bin"), Path.Combine("003_ONPREMKMPAGENT", "bin"))))
                 File.Copy(file, Path.Combine(agentDir, Path.GetFileName(file)));
+            File.WriteAllText(Path.Combine(work, "applicationHost.config"),
+                "<configuration><system.applicationHost><sites><site name=\"Blog\"><bindings>" +
+                "<binding protocol=\"http\" bindingInformation=\"*:80:blog\" /></bindings></site></sites></system.applicationHost></configuration>");
             StartServer("0");
             Start("cert-sync", "--user \"" + Path.Combine(root, "stubs/server/cert.pem") + "\"", root).WaitForExit();
             Setting("ServerPort", int.Parse(port));
@@ -92,9 +95,6 @@ namespace Tests
 
         private void QueueListing(string jobId)
         {
-            File.WriteAllText(Path.Combine(work, "applicationHost.config"),
-                "<configuration><system.applicationHost><sites><site name=\"Blog\"><bindings>" +
-                "<binding protocol=\"http\" bindingInformation=\"*:80:blog\" /></bindings></site></sites></system.applicationHost></configuration>");
             File.WriteAllText(Path.Combine(work, "jobs", jobId.Replace('/', '-') + ".json"), "{\"jobName\":\"ListIISSites\",\"jobId\":\"" + jobId + "\",\"command\":\"\",\"machineName\":\"\"}");
         }
 

@@ -51,8 +51,8 @@ namespace WellaRix
             catch (Exception ex)
             {
                 // The error goes into the report, as in the full listing.
-                Log.InfoLogMessage("Error in connecting site" + ex);
                 result = "Error in connecting site" + ex;
+                Log.InfoLogMessage(result);
             }
             finally
             {
