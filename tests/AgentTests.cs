@@ -27,7 +27,7 @@ namespace Tests
         {
             agentDir = Path.Combine(work, "agent");
             Directory.CreateDirectory(agentDir);
-            foreach (string file in Directory.GetFiles(bin.Replace(Path.Combine("tests", "bin"), Path.Combine("003_ONPREMKMPAGENT", "bin"))))
+            foreach (string file in Directory.GetFiles(bin.Replace(Path.Combine("tests", "bin"), Path.Combine("ONPREMKMPAGENT", "bin"))))
                 File.Copy(file, Path.Combine(agentDir, Path.GetFileName(file)));
             File.WriteAllText(Path.Combine(work, "applicationHost.config"),
                 "<configuration><system.applicationHost><sites><site name=\"Blog\"><bindings>" +
