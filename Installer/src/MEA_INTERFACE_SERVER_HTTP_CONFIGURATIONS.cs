@@ -12,19 +12,19 @@ namespace Installer
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
     public struct MEA_INTERFACE_SERVER_HTTP_CONFIGURATIONS
     {
-        // Correct for narrow const char*
+        // narrow const char*
         [MarshalAs(UnmanagedType.LPStr)]
         public string shc_configID;
 
-        // Correct for wide const wchar_t*
+        // wide const wchar_t*
         [MarshalAs(UnmanagedType.LPWStr)]
         public string shc_headerParamJson;
 
-        // Correct for wide const wchar_t*
+        // wide const wchar_t*
         [MarshalAs(UnmanagedType.LPWStr)]
         public string shc_queryParamJson;
 
-        // Correct for bool
+        // bool
         public bool shc_override_server_certificate_validation;
     }
 }

@@ -193,7 +193,7 @@ namespace Installer
         /// Passed to CreateService as the start type, where the value 2 selects automatic start at
         /// boot.
         /// </summary>
-        const int SERVICE_BOOT_FLAG_AUTO_START = 0x00000002;
+        const int SERVICE_AUTO_START = 0x00000002;
         const int SERVICE_ERROR_NORMAL = 0x00000001;
         const int SC_MANAGER_ALL_ACCESS = 983103;
         /// <summary>
@@ -263,7 +263,7 @@ namespace Installer
                     // Creates an own-process service with automatic start and normal error
                     // control; the null account name makes it run as LocalSystem.
                     serviceHandle = CreateService(scmHandle, serviceName, displayName, ServiceAccessRights.AllAccess,
-                        SERVICE_WIN32_OWN_PROCESS, SERVICE_BOOT_FLAG_AUTO_START, SERVICE_ERROR_NORMAL, quotedPath,
+                        SERVICE_WIN32_OWN_PROCESS, SERVICE_AUTO_START, SERVICE_ERROR_NORMAL, quotedPath,
                         null, IntPtr.Zero, null, null, null);
 
                     if (serviceHandle == IntPtr.Zero)
