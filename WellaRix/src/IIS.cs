@@ -33,13 +33,12 @@ namespace WellaRix
             // Any machine name shorter than two characters, the empty string included, falls back
             // to the local machine name used for the certificate store lookup.
             machineName = machineName.Length < 2 ? Environment.MachineName : machineName;
-            string appPool = command;
             string result = "";
             ServerManager serverManager = null;
             try
             {
                 serverManager = new ServerManager();
-                Site site = serverManager.Sites[appPool];
+                Site site = serverManager.Sites[command];
                 if (site == null)
                     result = "Site not exists";
                 else
@@ -79,10 +78,9 @@ namespace WellaRix
                 Log.InfoLogMessage("Server Connected Successfully and count of sites is: " + serverManager.Sites.Count);
                 foreach (var site in serverManager.Sites)
                 {
-                    var ex1 = listBinding(site, machineName);
                     // Each listBinding result ends in a newline, so concatenating the sites keeps
                     // one binding per line.
-                    result += ex1;
+                    result += listBinding(site, machineName);
                 }
                 Log.DebugLogMessage(result);
             }
@@ -111,13 +109,12 @@ namespace WellaRix
             string ret = "";
             foreach (Microsoft.Web.Administration.Binding binding in site.Bindings)
             {
-                string data = "";
                 // The index is the binding's position in the site's collection, the same position
                 // getBindingIndex returns and removeBind accepts.
-                var x = site.Bindings.IndexOf(binding);
+                var index = site.Bindings.IndexOf(binding);
                 // A binding without an sslFlags value yields an empty last field through the
                 // null-conditional call.
-                data = x.ToString() + "\t" + site.Name + "\t" + binding.Protocol + "\t" + binding.BindingInformation + "\t" + binding.GetAttributeValue("sslFlags")?.ToString();
+                string data = index.ToString() + "\t" + site.Name + "\t" + binding.Protocol + "\t" + binding.BindingInformation + "\t" + binding.GetAttributeValue("sslFlags")?.ToString();
                 if (binding.CertificateHash != null)
                 {
                     // Turns the hash bytes into uppercase hex without separators, e.g. {0xAB,
@@ -126,7 +123,7 @@ namespace WellaRix
                     // The trailing tab here plus the leading tab on the name leaves an empty field
                     // between the hash and the friendly name.
                     data += "\t" + binding.CertificateStoreName + "\\" + certHashStr + "\t";
-                    var cert = getCertificateHashFromStore(machineName, binding.CertificateStoreName, certHashStr);
+                    var cert = getCertificateFromStore(machineName, binding.CertificateStoreName, certHashStr);
                     // A null result, from a missing or duplicated thumbprint, is reported as
                     // NO_CERT_FOUND.
                     var nameField = cert != null ? new X509Certificate2(cert).FriendlyName : "NO_CERT_FOUND";
@@ -148,7 +145,7 @@ namespace WellaRix
         /// a message and return null. Store errors are printed to the console and rethrown, so
         /// callers see the exception.
         /// </summary>
-        private static X509Certificate getCertificateHashFromStore(string machineName, string storeName, string thumbprint)
+        private static X509Certificate getCertificateFromStore(string machineName, string storeName, string thumbprint)
         {
             try
             {
@@ -158,12 +155,9 @@ namespace WellaRix
                 // OpenExistingOnly makes a wrong store name fail instead of creating an empty
                 // store.
                 store.Open(OpenFlags.OpenExistingOnly);
-                var encoding = System.Text.Encoding.ASCII;
-                var thumbprintBytes = encoding.GetBytes(thumbprint);
-
 
                 // validOnly is false, so expired or untrusted certificates are still matched.
-                var certs = store.Certificates.Find(X509FindType.FindByThumbprint, (object)thumbprint, false);
+                var certs = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
                 if (certs != null && certs.Count > 0)
                 {
                     if (certs.Count > 1)
@@ -219,18 +213,17 @@ namespace WellaRix
             // Only an exactly empty machine name falls back to the local machine here, unlike the
             // listing methods' length check.
             machineName = "".Equals(machineName) ? Environment.MachineName : machineName;
-            ServerManager serverManager = null;
             Boolean isSNIenabled = false;
 
 
-            serverManager = new ServerManager();
+            var serverManager = new ServerManager();
             var siteToUpdate = serverManager.Sites[siteName];
             // The certificate is looked up before any binding is touched, so a store exception
             // leaves the site unchanged.
-            var xx = getCertificateHashFromStore(machineName, storeName, thumbprint);
-            if (siteToUpdate == null || xx == null)
+            var cert = getCertificateFromStore(machineName, storeName, thumbprint);
+            if (siteToUpdate == null || cert == null)
                 return -1;
-            var certHash = xx.GetCertHash();
+            var certHash = cert.GetCertHash();
             var index = getBindingIndex(siteToUpdate, bindInfo);
             Log.DebugLogMessage(" Index::" + index);
 
@@ -243,9 +236,9 @@ namespace WellaRix
 
             if (index == -1)
             {
-                var x = addNewBind(serverManager, siteName, true, bindInfo, storeName, certHash,
+                var added = addNewBind(serverManager, siteName, true, bindInfo, storeName, certHash,
                                         mergeSslFlags(0, isSNIenabled));
-                if (x == true)
+                if (added)
                 {
                     Log.DebugLogMessage("Successfully added binding");
                     try
@@ -255,9 +248,9 @@ namespace WellaRix
                         if (restart != null && restart.Equals("-restart"))
                         {
                             Log.DebugLogMessage("Restarting site............" + siteToUpdate.Name);
-                            var y = restartSite(siteToUpdate);
+                            var restarted = restartSite(siteToUpdate);
                             Log.DebugLogMessage("KMPSTATUS:ADD_NEWBIND_SUCCESS_RESTARTED=" + bindInfo + "_SITENAME=" + siteName);
-                            return y ? 2 : 1;
+                            return restarted ? 2 : 1;
                         }
                         else
                         {
@@ -286,22 +279,22 @@ namespace WellaRix
                 var sslFlags = getSslFlags(siteToUpdate.Bindings[index]);
                 // Removal is committed on its own, so if the add below fails the old binding stays
                 // removed and -2 is returned.
-                var y = removeBind(serverManager, siteName, index);
-                if (y == true)
+                var removed = removeBind(serverManager, siteName, index);
+                if (removed)
                 {
                     Log.DebugLogMessage("Removed successfully.Adding again");
-                    var x = addNewBind(serverManager, siteName, true, bindInfo, storeName, certHash,
+                    var added = addNewBind(serverManager, siteName, true, bindInfo, storeName, certHash,
                                             mergeSslFlags(sslFlags, isSNIenabled));
-                    if (x == true)
+                    if (added)
                     {
                         try
                         {
                             if (restart != null && restart.Equals("-restart"))
                             {
                                 Log.DebugLogMessage("Restarting............:::" + siteToUpdate.Name);
-                                var res = restartSite(siteToUpdate);
+                                var restarted = restartSite(siteToUpdate);
                                 Log.DebugLogMessage("KMPSTATUS:ADD_NEWBIND_SUCCESS_RESTARTED=" + bindInfo + "_SITENAME=" + siteName);
-                                return res ? 3 : 2;
+                                return restarted ? 3 : 2;
                             }
                             else
                             {
@@ -380,10 +373,10 @@ namespace WellaRix
         /// </summary>
         private static int getSslFlags(Binding binding)
         {
-            var sslFlagss = binding.GetAttributeValue("sslFlags");
-            if (sslFlagss != null)
+            var sslFlags = binding.GetAttributeValue("sslFlags");
+            if (sslFlags != null)
             {
-                return Convert.ToInt32(sslFlagss);
+                return Convert.ToInt32(sslFlags);
             }
             return 0;
         }
@@ -394,8 +387,7 @@ namespace WellaRix
         /// </summary>
         private static int mergeSslFlags(int existingFlags, bool isSNI)
         {
-            var fieldMask = ~SniFlag;
-            return (existingFlags & fieldMask) | (isSNI ? SniFlag : 0);
+            return (existingFlags & ~SniFlag) | (isSNI ? SniFlag : 0);
         }
         /// <summary>
         /// Builds a binding element, fills it, adds it to the site and commits. The protocol is
