@@ -221,7 +221,7 @@ namespace ONPREMKMPAGENT
 
 
 
-            KMPWebRequest clk_wb = new KMPWebRequest();
+            KMPWebRequest request = new KMPWebRequest();
             KMPWebRequest.HttpRequestMethod requestMethod = KMPWebRequest.HttpRequestMethod.GET;
             CookieContainer cookieContainer = new CookieContainer();
 
@@ -231,7 +231,7 @@ namespace ONPREMKMPAGENT
             // Retry trace: the first check runs here. Each failure increments attempt and checks
             // again, so at most six checks run (this one plus attempts 1 to 5) before attempt 6
             // ends the process with exit code 0.
-            String pingStatus = doPingCheck(clk_wb, servername, serverip);
+            String pingStatus = doPingCheck(request, servername, serverip);
 
 
             while (pingStatus == null)
@@ -250,7 +250,7 @@ namespace ONPREMKMPAGENT
                 // The wait comes before each retry, so attempts are about one minute apart and a
                 // retry that succeeds lets start-up continue at once.
                 System.Threading.Thread.Sleep(60000);
-                pingStatus = doPingCheck(clk_wb, servername, serverip);
+                pingStatus = doPingCheck(request, servername, serverip);
             }
             Log.LogMessage("Server successfully connected with:" + pingStatus);
 
@@ -277,13 +277,13 @@ namespace ONPREMKMPAGENT
             // First non-loopback IPv4 address of this host, or an empty string.
             PostDataDictionary.Add("localIP", GetIPAddress(hostname));
             PostDataDictionary.Add("version", version);
-            PostDataDictionary.Add("scheduleInt", scheduleinterval.ToString() ?? "");
+            PostDataDictionary.Add("scheduleInt", scheduleinterval.ToString());
             PostDataDictionary.Add("username", username);
             PostDataDictionary.Add("orgKey", orgkey);
             PostDataDictionary.Add("authToken", authToken);
 
-            string url = clk_wb.BuildApiUrl(servername, serverport, "https", "/servlet/AgentServlet");
-            string response = clk_wb.CallRequest(url, requestMethod, PostDataDictionary, null, null, new CookieContainer());
+            string url = request.BuildApiUrl(servername, serverport, "https", "/servlet/AgentServlet");
+            string response = request.CallRequest(url, requestMethod, PostDataDictionary, null, null, new CookieContainer());
             // The trimmed reply must be exactly "AUTHENTICATED"; any other non-null reply ends the
             // process before the timer is set up.
             if (response != null && !"AUTHENTICATED".Equals(response.Trim()))
@@ -306,7 +306,7 @@ namespace ONPREMKMPAGENT
             timer.Enabled = true;
 
             Log.LogMessage("*********************************************************************************************************", forceFlush: true);
-            Log.LogMessage("*******************************Started SUCCESSFULLY Version(3.0.1.2 *************************************", forceFlush: true);
+            Log.LogMessage("*******************************Started SUCCESSFULLY Version(" + version + " *************************************", forceFlush: true);
             Log.LogMessage("*********************************************************************************************************", forceFlush: true);
         }
 
@@ -356,12 +356,12 @@ namespace ONPREMKMPAGENT
             PostDataDictionary.Add("authToken", authToken);
 
 
-            KMPWebRequest clk_wb = new KMPWebRequest();
-            string reqUrl = clk_wb.BuildApiUrl(servername, serverport, "https", "/servlet/AgentServlet");
+            KMPWebRequest request = new KMPWebRequest();
+            string reqUrl = request.BuildApiUrl(servername, serverport, "https", "/servlet/AgentServlet");
 
 
             KMPWebRequest.HttpRequestMethod requestMethod = KMPWebRequest.HttpRequestMethod.GET;
-            string response = clk_wb.CallRequest(reqUrl, requestMethod, PostDataDictionary, null, null, new CookieContainer());
+            string response = request.CallRequest(reqUrl, requestMethod, PostDataDictionary, null, null, new CookieContainer());
             if (response == null || response.Trim().Equals("No_Jobs") || response.Trim().Equals(""))
             {
                 Log.DebugLogMessage("NO JOBS");
@@ -403,7 +403,7 @@ namespace ONPREMKMPAGENT
             string jobType = jsonObject.jobName;
 
 
-            string res = "";
+            string filename = "";
 
 
 
@@ -413,7 +413,9 @@ namespace ONPREMKMPAGENT
             isJobRunning = true;
             try
             {
-                res = objJob.ExecuteJobs(jsonObject, servername, serverport, username, orgkey, authToken);
+                // The returned string is a file path on this machine, and it is uploaded as the
+                // job's response.
+                filename = objJob.ExecuteJobs(jsonObject, servername, serverport, username, orgkey, authToken);
             }
             finally
             {
@@ -440,12 +442,7 @@ namespace ONPREMKMPAGENT
 
 
 
-            Log.LogMessage("Res is:" + res, forceFlush: true);
-
-
-            // The returned string is a file path on this machine, and it is uploaded as the job's
-            // response.
-            string filename = res;
+            Log.LogMessage("Res is:" + filename, forceFlush: true);
 
 
             Log.LogMessage("FileName to send" + filename, forceFlush: true);
@@ -466,7 +463,7 @@ namespace ONPREMKMPAGENT
             {
 
                 // Send a file with a POST request
-                string resp = request.SendFileWithPostRequest(reqUrl, filename, PostDataDictionary);
+                request.SendFileWithPostRequest(reqUrl, filename, PostDataDictionary);
 
 
             }
